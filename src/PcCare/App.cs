@@ -110,3 +110,7 @@ static class Program
     [STAThread]
     private static void Main() { ApplicationConfiguration.Initialize(); Application.Run(new Dashboard()); }
 }
+static class ApplicationConfiguration
+{
+    public static void Initialize() { Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false); }
+}

@@ -1,0 +1,63 @@
+using System.Diagnostics;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace EvneTia.Tests;
+
+// Drives the real forms: finds their controls, clicks them, and answers their message boxes.
+static class Ui
+{
+    public static readonly string Home = Path.Combine(Path.GetTempPath(), "evnetia-home");
+
+    static Ui()
+    {
+        // The program's settings.json goes under this folder, never the user's own.
+        Directory.CreateDirectory(Home);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Home);
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(AppContext.BaseDirectory, "shell") + ":" + Environment.GetEnvironmentVariable("PATH"));
+    }
+
+    public static void Settings(string json)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(CarePreferences.Location)!);
+        File.WriteAllText(CarePreferences.Location, json);
+    }
+
+    public static Dashboard Dashboard()
+    {
+        Settings("{\"Consented\":true}");
+        var dashboard = new Dashboard();
+        dashboard.Show();
+        return dashboard;
+    }
+
+    public static IEnumerable<T> All<T>(Control root) where T : Control =>
+        root.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : Array.Empty<T>()).Concat(All<T>(c)));
+
+    public static T Find<T>(Control root, string text) where T : Control => All<T>(root).Single(c => c.Text == text);
+
+    public static T Find<T>(Control root) where T : Control => All<T>(root).Single();
+
+    // Clicks a button and answers every message box it shows; returns their texts.
+    public static List<string> Click(Control root, string button, DialogResult answer = DialogResult.Yes)
+    {
+        var seen = new List<string>();
+        using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (_, _) =>
+        {
+            foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToArray())
+            {
+                seen.Add(box.Text + "|" + MessageText(box));
+                box.DialogResult = answer;
+            }
+        };
+        timer.Start();
+        Find<Button>(root, button).PerformClick();
+        return seen;
+    }
+
+    static string MessageText(Form box) =>
+        box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(box) as string ?? "";
+
+    public static Process Start(string file, string args) => Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false })!;
+}

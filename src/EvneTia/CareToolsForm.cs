@@ -183,8 +183,8 @@ internal sealed class CareToolsForm : Form
         var windowsFolder = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
         var programs = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
 
-        return path.StartsWith(windowsFolder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
-               path.StartsWith(programs + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+        return windowsFolder.Length > 0 && path.StartsWith(windowsFolder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
+               programs.Length > 0 && path.StartsWith(programs + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
     }
 
     private async Task ScanAsync()

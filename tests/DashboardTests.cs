@@ -116,6 +116,39 @@ public class DashboardTests
     }
 
     [Fact]
+    public void UninstallRefusesProtectedNamesAndOpensAppsSettings()
+    {
+        using var d = Ui.Dashboard();
+        Select(d, "svchost", 4);
+        Assert.Empty(Ui.Shell(() => Assert.Empty(Ui.Click(d, "앱 제거"))));
+        Assert.Equal("시스템 필수 프로그램은 제거 대상으로 처리하지 않습니다.", Result(d));
+
+        Select(d, "sleep", 1234);
+        List<string> boxes = new();
+        Assert.Equal(new[] { "ms-settings:appsfeatures " }, Ui.Shell(() => boxes = Ui.Click(d, "앱 제거", DialogResult.OK)));
+        Assert.Contains(boxes, b => b.StartsWith("프로그램 제거 안내|선택 프로세스: sleep"));
+        Assert.Equal("Windows 설정을 열었습니다.", Result(d));
+    }
+
+    [Fact]
+    public void WindowsPagesOpenFromEachForm()
+    {
+        using var d = Ui.Dashboard();
+        Assert.Equal(new[] { "ms-settings:startupapps " }, Ui.Shell(() => Ui.Click(d, "⚙ 시작 프로그램")));
+        Assert.Equal("Windows 설정을 열었습니다.", Result(d));
+        Assert.Equal(new[] { "services.msc " }, Ui.Shell(() => Ui.Click(d, "서비스 관리")));
+        Assert.Equal(new[] { "ms-settings:startupapps " }, Ui.Shell(() => Ui.Click(d, "⚙  부팅 · 서비스")));
+        var input = Ui.Find<TextBox>(d);
+        input.Text = "설치된 앱";
+        Assert.Equal(new[] { "ms-settings:appsfeatures " }, Ui.Shell(() => Ui.Click(d, "명령 실행")));
+
+        var uninstall = Ui.Open<CareUninstallForm>(d, "프로그램 삭제");
+        Assert.Equal(new[] { "ms-settings:appsfeatures " }, Ui.Shell(() => Ui.Click(uninstall, "Windows 앱 설정")));
+        var prescription = Ui.Open<CarePrescriptionForm>(d, "처방 · 기기사양");
+        Assert.Equal(new[] { "ms-settings:network-status " }, Ui.Shell(() => Ui.Click(prescription, "네트워크 설정")));
+    }
+
+    [Fact]
     public void CommandBoxRoutesKeywordsAndAnswersEmptyAndUnknownInput()
     {
         using var d = Ui.Dashboard();

@@ -12,6 +12,7 @@ static class Ui
     static Ui()
     {
         // The program's settings.json goes under this folder, never the user's own.
+        if (Directory.Exists(Home)) Directory.Delete(Home, true);
         Directory.CreateDirectory(Home);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Home);
         Environment.SetEnvironmentVariable("PATH", Path.Combine(AppContext.BaseDirectory, "shell") + ":" + Environment.GetEnvironmentVariable("PATH"));
@@ -26,9 +27,40 @@ static class Ui
     public static Dashboard Dashboard()
     {
         Settings("{\"Consented\":true}");
-        var dashboard = new Dashboard();
-        dashboard.Show();
-        return dashboard;
+        return Show(new Dashboard());
+    }
+
+    // Buttons click only on a shown form.
+    public static T Show<T>(T form) where T : Form
+    {
+        form.Show();
+        return form;
+    }
+
+    // Opens a form the way the dashboard's button does.
+    public static T Open<T>(Dashboard dashboard, string button) where T : Form
+    {
+        Click(dashboard, button);
+        return dashboard.OwnedForms.OfType<T>().Last();
+    }
+
+    // Puts recorders for the Windows shell targets first on PATH while the action runs; returns what they were started with.
+    public static List<string> Shell(Action action)
+    {
+        var dir = Path.Combine(Home, "recorder");
+        var log = Path.Combine(dir, "log");
+        Directory.CreateDirectory(dir);
+        File.Delete(log);
+        foreach (var name in new[] { "ms-settings:startupapps", "ms-settings:appsfeatures", "ms-settings:network-status", "services.msc", "appwiz.cpl", "msiexec.exe" })
+            File.WriteAllText(Path.Combine(dir, name), $"#!/bin/sh\necho \"$(basename \"$0\") $*\" >> {log}\n");
+        Process.Start("chmod", $"+x -R {dir}")!.WaitForExit();
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
+        try { action(); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        for (int i = 0; i < 50 && !File.Exists(log); i++) Thread.Sleep(50);
+        Thread.Sleep(100);
+        return File.Exists(log) ? File.ReadAllLines(log).ToList() : new();
     }
 
     public static IEnumerable<T> All<T>(Control root) where T : Control =>

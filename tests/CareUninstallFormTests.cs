@@ -1,0 +1,90 @@
+using Microsoft.Win32;
+
+namespace EvneTia.Tests;
+
+// Entries are written under HKCU in Mono's registry and removed afterwards.
+public sealed class CareUninstallFormTests : IDisposable
+{
+    const string Root = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
+    const string Guid = "{0E5E7A1A-1234-4C3D-9ABC-0123456789AB}";
+    readonly List<string> keys = new();
+
+    void App(string name, string version, string? command, int systemComponent = 0)
+    {
+        var key = "EvneTiaTest" + keys.Count;
+        using var k = Registry.CurrentUser.CreateSubKey(Root + "\\" + key);
+        k.SetValue("DisplayName", name); k.SetValue("DisplayVersion", version); k.SetValue("Publisher", "EvneTia Test");
+        if (command != null) k.SetValue("UninstallString", command);
+        if (systemComponent != 0) k.SetValue("SystemComponent", systemComponent);
+        keys.Add(key);
+    }
+
+    public void Dispose()
+    {
+        using var root = Registry.CurrentUser.OpenSubKey(Root, true);
+        foreach (var key in keys) root?.DeleteSubKeyTree(key, false);
+    }
+
+    static CareUninstallForm Open(Dashboard d) => Ui.Open<CareUninstallForm>(d, "프로그램 삭제");
+
+    static void Select(CareUninstallForm form, string name) =>
+        Ui.Find<ListView>(form).Items.Cast<ListViewItem>().Single(x => x.Text == name).Selected = true;
+
+    static string Status(CareUninstallForm form) => Ui.All<Label>(form).Single(l => l.Parent is not FlowLayoutPanel).Text;
+
+    [Fact]
+    public void UninstallRunsMsiexecForAProductCodeAndOtherwiseProgramsAndFeatures()
+    {
+        App("EvneTia Msi App", "1.0", "MsiExec.exe /X" + Guid);
+        App("EvneTia Exe App", "2.0", "/opt/evnetia/uninstall --quiet");
+        App("EvneTia Bare App", "3.0", null);
+        using var d = Ui.Dashboard();
+        var form = Open(d);
+
+        Assert.Empty(Ui.Shell(() => Ui.Click(form, "정상 제거 실행")));
+        Assert.Equal("제거할 프로그램을 먼저 선택하세요.", Status(form));
+
+        Select(form, "EvneTia Msi App");
+        Assert.Empty(Ui.Shell(() => Ui.Click(form, "정상 제거 실행", DialogResult.No)));
+        Assert.Equal(new[] { "msiexec.exe /x " + Guid }, Ui.Shell(() => Ui.Click(form, "정상 제거 실행")));
+        Assert.StartsWith("선택한 MSI 제품 제거기를 실행했습니다.", Status(form));
+
+        Select(form, "EvneTia Exe App");
+        Assert.Equal(new[] { "appwiz.cpl " }, Ui.Shell(() => Ui.Click(form, "정상 제거 실행")));
+        Assert.StartsWith("설치 프로그램 창을 열었습니다.", Status(form));
+
+        Select(form, "EvneTia Bare App");
+        Assert.Equal(new[] { "ms-settings:appsfeatures " }, Ui.Shell(() => Ui.Click(form, "정상 제거 실행")));
+    }
+
+    [Fact]
+    public void ForceRetryStopsOnlyTheAppsOwnProcessesThenUninstallsAgain()
+    {
+        var tool = Path.Combine(Ui.Home, "evnetiaprobe");
+        File.Copy("/bin/sleep", tool, true);
+        App("evnetiaprobe", "1.0", "MsiExec.exe /I" + Guid);
+        App("evnetia", "1.0", null);
+        App("evn", "1.0", null);
+        using var probe = Ui.Start(tool, "60");
+        using var other = Ui.Start("sleep", "60");
+        try
+        {
+            using var d = Ui.Dashboard();
+            var form = Open(d);
+            Select(form, "evn");
+            Assert.Empty(Ui.Shell(() => Ui.Click(form, "강제 중지 후 재삭제")));
+            Assert.Equal("앱 이름이 짧아 정확하게 식별할 수 없습니다.", Status(form));
+
+            Select(form, "evnetiaprobe");
+            List<string> boxes = new();
+            Assert.Equal(new[] { "msiexec.exe /x " + Guid }, Ui.Shell(() => boxes = Ui.Click(form, "강제 중지 후 재삭제")));
+            Assert.Contains(boxes, b => b.StartsWith("강제 중지 별도 승인|앱: evnetiaprobe\n일치하는 프로세스 1개"));
+            Assert.True(probe.WaitForExit(5000));
+            Assert.False(other.HasExited);
+
+            Select(form, "evnetia");
+            Assert.Equal(new[] { "ms-settings:appsfeatures " }, Ui.Shell(() => Ui.Click(form, "강제 중지 후 재삭제")));
+        }
+        finally { foreach (var p in new[] { probe, other }) if (!p.HasExited) p.Kill(); }
+    }
+}

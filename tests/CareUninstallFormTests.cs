@@ -33,6 +33,33 @@ public sealed class CareUninstallFormTests : IDisposable
     static string Status(CareUninstallForm form) => Ui.All<Label>(form).Single(l => l.Parent is not FlowLayoutPanel).Text;
 
     [Fact]
+    public void ListShowsEachNameAndVersionOnceAndSkipsSystemComponents()
+    {
+        App("EvneTia Twice", "1.0", null);
+        App("evnetia twice", "1.0", null);
+        App("EvneTia Twice", "2.0", "/opt/evnetia/uninstall");
+        App("EvneTia Hidden", "1.0", null, systemComponent: 1);
+        App("", "1.0", null);
+        using var d = Ui.Dashboard();
+        var rows = Ui.Find<ListView>(Open(d)).Items.Cast<ListViewItem>()
+            .Where(x => x.Text.StartsWith("EvneTia", StringComparison.OrdinalIgnoreCase)).Select(x => x.SubItems[2].Text + " " + x.SubItems[3].Text);
+        Assert.Equal(new[] { "1.0 설정에서 제거", "2.0 제거기 있음" }, rows);
+    }
+
+    [Fact]
+    public void RepairAsksForASelectionThenGivesGuidance()
+    {
+        App("EvneTia Broken", "1.0", null);
+        using var d = Ui.Dashboard();
+        var form = Open(d);
+        Assert.Empty(Ui.Click(form, "삭제 실패 복구"));
+        Assert.Equal("복구할 프로그램을 먼저 선택하세요.", Status(form));
+        Select(form, "EvneTia Broken");
+        Assert.Contains(Ui.Click(form, "삭제 실패 복구", DialogResult.OK), b => b.StartsWith("강제 삭제 대신 안전 복구|'EvneTia Broken'의 제거가 실패했나요?"));
+        Assert.Equal("삭제 실패 복구 안내 제공 · 자동 강제 삭제는 아직 지원하지 않습니다.", Status(form));
+    }
+
+    [Fact]
     public void UninstallRunsMsiexecForAProductCodeAndOtherwiseProgramsAndFeatures()
     {
         App("EvneTia Msi App", "1.0", "MsiExec.exe /X" + Guid);

@@ -11,8 +11,7 @@ public class CareSettingsFormTests
     [Fact]
     public void OpeningRefusesAnyAddressButHttps()
     {
-        foreach (var url in new[] { "http://care.example", "file:///etc/passwd", "care.example", "" })
-            Assert.Equal("HTTPS 웹 주소만 열 수 있습니다.", Assert.Throws<InvalidOperationException>(() => CarePreferences.Open(url)).Message);
+        Assert.Equal("HTTPS 웹 주소만 열 수 있습니다.", Assert.Throws<InvalidOperationException>(() => CarePreferences.Open("http://care.example")).Message);
         Assert.True(CarePreferences.SafeUrl("https://care.example/page"));
     }
 

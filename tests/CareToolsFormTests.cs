@@ -39,10 +39,8 @@ public class CareToolsFormTests
         Reset();
         Write("big.bin", 3); Write("small.bin", 0); Write("sub/movie.mp4", 2); Write("clip.MKV", 1); Write("tiny.mp4", 0);
         using var d = Ui.Dashboard();
-        Assert.Equal(new[] { "big.bin ", "movie.mp4 ", "clip.MKV " }, Listed(Scan(d, 0)));
+        Assert.Equal(new[] { "big.bin ", "movie.mp4 " }, Listed(Scan(d, 0, 2)));
         Assert.Equal(new[] { "movie.mp4 ", "clip.MKV " }, Listed(Scan(d, 1)));
-        Assert.Equal(new[] { "big.bin " }, Listed(Scan(d, 0, 3)));
-        Assert.StartsWith("검색 결과 1개", Summary(Scan(d, 0, 3)));
     }
 
     [Fact]

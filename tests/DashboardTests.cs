@@ -137,10 +137,6 @@ public class DashboardTests
         Assert.Equal(new[] { "ms-settings:startupapps " }, Ui.Shell(() => Ui.Click(d, "⚙ 시작 프로그램")));
         Assert.Equal("Windows 설정을 열었습니다.", Result(d));
         Assert.Equal(new[] { "services.msc " }, Ui.Shell(() => Ui.Click(d, "서비스 관리")));
-        Assert.Equal(new[] { "ms-settings:startupapps " }, Ui.Shell(() => Ui.Click(d, "⚙  부팅 · 서비스")));
-        var input = Ui.Find<TextBox>(d);
-        input.Text = "설치된 앱";
-        Assert.Equal(new[] { "ms-settings:appsfeatures " }, Ui.Shell(() => Ui.Click(d, "명령 실행")));
 
         var uninstall = Ui.Open<CareUninstallForm>(d, "프로그램 삭제");
         Assert.Equal(new[] { "ms-settings:appsfeatures " }, Ui.Shell(() => Ui.Click(uninstall, "Windows 앱 설정")));

@@ -58,6 +58,7 @@ public class DashboardTests
     {
         var temp = Path.GetTempPath();
         Assert.StartsWith("/tmp/evnetia-tests", temp);
+        Directory.CreateDirectory(temp);
         foreach (var f in Directory.GetFiles(temp)) File.Delete(f);
         var old = Path.Combine(temp, "old.tmp");
         var fresh = Path.Combine(temp, "fresh.tmp");

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Text.RegularExpressions;
 
 namespace EvneTia.Tests;
 
@@ -24,16 +23,12 @@ public class DashboardTests
     public void ConsentYesIsSavedAndNoClosesTheWindow()
     {
         Ui.Settings("{}");
-        using var timer = new System.Windows.Forms.Timer { Interval = 100 };
-        var answer = DialogResult.Yes;
-        timer.Tick += (_, _) => { foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToArray()) f.DialogResult = answer; };
-        timer.Start();
-        using (var yes = new Dashboard()) { }
+        Assert.Contains(Ui.Answer(DialogResult.Yes, () => new Dashboard().Dispose()), b => b.StartsWith("처음 실행 · 개인정보 안내|"));
         Assert.True(CarePreferences.Load().Consented);
 
         Ui.Settings("{}");
-        answer = DialogResult.No;
-        var no = new Dashboard();
+        Dashboard no = null!;
+        Ui.Answer(DialogResult.No, () => no = new Dashboard());
         no.Show();
         for (int i = 0; i < 50 && !no.IsDisposed; i++) { Application.DoEvents(); Thread.Sleep(20); }
         Assert.True(no.IsDisposed);

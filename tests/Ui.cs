@@ -70,8 +70,11 @@ static class Ui
 
     public static T Find<T>(Control root) where T : Control => All<T>(root).Single();
 
-    // Clicks a button and answers every message box it shows; returns their texts.
-    public static List<string> Click(Control root, string button, DialogResult answer = DialogResult.Yes)
+    // Clicks a button and answers every message box it shows; returns their captions and texts.
+    public static List<string> Click(Control root, string button, DialogResult answer = DialogResult.Yes) =>
+        Answer(answer, () => Find<Button>(root, button).PerformClick());
+
+    public static List<string> Answer(DialogResult answer, Action action)
     {
         var seen = new List<string>();
         using var timer = new System.Windows.Forms.Timer { Interval = 100 };
@@ -84,7 +87,7 @@ static class Ui
             }
         };
         timer.Start();
-        Find<Button>(root, button).PerformClick();
+        action();
         return seen;
     }
 

@@ -13,7 +13,7 @@ public class CareToolsFormTests
         Ui.Find<NumericUpDown>(form).Value = minimumMb;
         var scan = Ui.Find<Button>(form, "검색 시작");
         scan.PerformClick();
-        for (int i = 0; i < 200 && !scan.Enabled; i++) { Application.DoEvents(); Thread.Sleep(20); }
+        Ui.Pump(() => scan.Enabled);
         return form;
     }
 
@@ -24,8 +24,6 @@ public class CareToolsFormTests
     }
 
     static string[] Listed(CareToolsForm form) => Ui.Find<ListView>(form).Items.Cast<ListViewItem>().Select(x => x.Text + " " + x.SubItems[2].Text).ToArray();
-
-    static string Summary(CareToolsForm form) => Ui.All<Label>(form).Single(l => l.Parent is not FlowLayoutPanel).Text;
 
     static void Reset()
     {
@@ -69,6 +67,6 @@ public class CareToolsFormTests
         Assert.True(File.Exists(Path.Combine(Ui.Home, "Trash", "files", "b.bin")));
         Assert.Contains("Path=" + Path.Combine(Folder, "sub", "b.bin"), File.ReadAllText(Path.Combine(Ui.Home, "Trash", "info", "b.bin.trashinfo")));
         Assert.Equal(new[] { "a.bin D1" }, Listed(form));
-        Assert.StartsWith("휴지통 이동 1/1개", Summary(form));
+        Assert.StartsWith("휴지통 이동 1/1개", Ui.Status(form));
     }
 }

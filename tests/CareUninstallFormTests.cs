@@ -30,8 +30,6 @@ public sealed class CareUninstallFormTests : IDisposable
     static void Select(CareUninstallForm form, string name) =>
         Ui.Find<ListView>(form).Items.Cast<ListViewItem>().Single(x => x.Text == name).Selected = true;
 
-    static string Status(CareUninstallForm form) => Ui.All<Label>(form).Single(l => l.Parent is not FlowLayoutPanel).Text;
-
     [Fact]
     public void ListShowsEachNameAndVersionOnceAndSkipsSystemComponents()
     {
@@ -53,10 +51,10 @@ public sealed class CareUninstallFormTests : IDisposable
         using var d = Ui.Dashboard();
         var form = Open(d);
         Assert.Empty(Ui.Click(form, "삭제 실패 복구"));
-        Assert.Equal("복구할 프로그램을 먼저 선택하세요.", Status(form));
+        Assert.Equal("복구할 프로그램을 먼저 선택하세요.", Ui.Status(form));
         Select(form, "EvneTia Broken");
         Assert.Contains(Ui.Click(form, "삭제 실패 복구", DialogResult.OK), b => b.StartsWith("강제 삭제 대신 안전 복구|'EvneTia Broken'의 제거가 실패했나요?"));
-        Assert.Equal("삭제 실패 복구 안내 제공 · 자동 강제 삭제는 아직 지원하지 않습니다.", Status(form));
+        Assert.Equal("삭제 실패 복구 안내 제공 · 자동 강제 삭제는 아직 지원하지 않습니다.", Ui.Status(form));
     }
 
     [Fact]
@@ -69,16 +67,16 @@ public sealed class CareUninstallFormTests : IDisposable
         var form = Open(d);
 
         Assert.Empty(Ui.Shell(() => Ui.Click(form, "정상 제거 실행")));
-        Assert.Equal("제거할 프로그램을 먼저 선택하세요.", Status(form));
+        Assert.Equal("제거할 프로그램을 먼저 선택하세요.", Ui.Status(form));
 
         Select(form, "EvneTia Msi App");
         Assert.Empty(Ui.Shell(() => Ui.Click(form, "정상 제거 실행", DialogResult.No)));
         Assert.Equal(new[] { "msiexec.exe /x " + Guid }, Ui.Shell(() => Ui.Click(form, "정상 제거 실행")));
-        Assert.StartsWith("선택한 MSI 제품 제거기를 실행했습니다.", Status(form));
+        Assert.StartsWith("선택한 MSI 제품 제거기를 실행했습니다.", Ui.Status(form));
 
         Select(form, "EvneTia Exe App");
         Assert.Equal(new[] { "appwiz.cpl " }, Ui.Shell(() => Ui.Click(form, "정상 제거 실행")));
-        Assert.StartsWith("설치 프로그램 창을 열었습니다.", Status(form));
+        Assert.StartsWith("설치 프로그램 창을 열었습니다.", Ui.Status(form));
 
         Select(form, "EvneTia Bare App");
         Assert.Equal(new[] { "ms-settings:appsfeatures " }, Ui.Shell(() => Ui.Click(form, "정상 제거 실행")));
@@ -87,20 +85,18 @@ public sealed class CareUninstallFormTests : IDisposable
     [Fact]
     public void ForceRetryStopsOnlyTheAppsOwnProcessesThenUninstallsAgain()
     {
-        var tool = Path.Combine(Ui.Home, "evnetiaprobe");
-        File.Copy("/bin/sleep", tool, true);
         App("evnetiaprobe", "1.0", "MsiExec.exe /I" + Guid);
         App("evnetia", "1.0", null);
         App("evn", "1.0", null);
-        using var probe = Ui.Start(tool, "60");
-        using var other = Ui.Start("sleep", "60");
+        using var probe = Ui.Sleep("evnetiaprobe");
+        using var other = Ui.Sleep();
         try
         {
             using var d = Ui.Dashboard();
             var form = Open(d);
             Select(form, "evn");
             Assert.Empty(Ui.Shell(() => Ui.Click(form, "강제 중지 후 재삭제")));
-            Assert.Equal("앱 이름이 짧아 정확하게 식별할 수 없습니다.", Status(form));
+            Assert.Equal("앱 이름이 짧아 정확하게 식별할 수 없습니다.", Ui.Status(form));
 
             Select(form, "evnetiaprobe");
             List<string> boxes = new();

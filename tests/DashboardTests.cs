@@ -30,7 +30,7 @@ public class DashboardTests
         Dashboard no = null!;
         Ui.Answer(DialogResult.No, () => no = new Dashboard());
         no.Show();
-        for (int i = 0; i < 50 && !no.IsDisposed; i++) { Application.DoEvents(); Thread.Sleep(20); }
+        Ui.Pump(() => no.IsDisposed);
         Assert.True(no.IsDisposed);
         Assert.False(CarePreferences.Load().Consented);
     }
@@ -74,9 +74,7 @@ public class DashboardTests
     [Fact]
     public void RemoteCheckNamesARunningRemoteTool()
     {
-        var tool = Path.Combine(Ui.Home, "anydesk");
-        File.Copy("/bin/sleep", tool, true);
-        using var p = Ui.Start(tool, "30");
+        using var p = Ui.Sleep("anydesk");
         try
         {
             using var d = Ui.Dashboard();
@@ -101,7 +99,7 @@ public class DashboardTests
         Assert.Empty(Ui.Click(d, "✕ 선택 앱 종료"));
         Assert.Equal("시스템 보호 프로세스는 종료하지 않습니다.", Result(d));
 
-        using var sleep = Ui.Start("sleep", "60");
+        using var sleep = Ui.Sleep();
         Select(d, "sleep", sleep.Id);
         Ui.Click(d, "✕ 선택 앱 종료", DialogResult.No);
         Assert.False(sleep.WaitForExit(300));

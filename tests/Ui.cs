@@ -94,5 +94,20 @@ static class Ui
     static string MessageText(Form box) =>
         box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(box) as string ?? "";
 
-    public static Process Start(string file, string args) => Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false })!;
+    // Starts `sleep 60`, under another name where one is given.
+    public static Process Sleep(string? name = null)
+    {
+        var file = "sleep";
+        if (name != null) File.Copy("/bin/sleep", file = Path.Combine(Home, name), true);
+        return Process.Start(new ProcessStartInfo(file, "60") { UseShellExecute = false })!;
+    }
+
+    // Lets the form's messages run until done() holds, for up to 4 seconds.
+    public static void Pump(Func<bool> done)
+    {
+        for (int i = 0; i < 200 && !done(); i++) { Application.DoEvents(); Thread.Sleep(20); }
+    }
+
+    // The status line: the one label outside the form's button row.
+    public static string Status(Form form) => All<Label>(form).Single(l => l.Parent is not FlowLayoutPanel).Text;
 }

@@ -146,7 +146,7 @@ public class DashboardTests
         Ui.Click(d, "명령 실행");
         Assert.Equal("명령을 입력하세요.", Result(d));
 
-        input.Text = "PC가 느려요";
+        input.Text = "느린 원인 알려줘";
         Ui.Click(d, "명령 실행");
         Assert.Contains("갱신했습니다", Result(d));
         Assert.Equal("", input.Text);
@@ -157,6 +157,11 @@ public class DashboardTests
         input.Text = "날씨 알려줘";
         Ui.Click(d, "명령 실행");
         Assert.StartsWith("지원하지 않는 명령입니다.", Ui.Find<Label>(d, Result(d)).Text);
+
+        using (var gone = Ui.Sleep()) { Select(d, "sleep", gone.Id); gone.Kill(); gone.WaitForExit(); }
+        input.Text = "종료";
+        Ui.Answer(DialogResult.Yes, () => typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(input, new object[] { new KeyEventArgs(Keys.Enter) }));
+        Assert.StartsWith("실행 오류: ", Result(d));
 
         for (int i = 0; i < 120; i++) Ui.Click(d, "명령 실행");
         Assert.Equal(100, Ui.Find<ListBox>(d).Items.Count);

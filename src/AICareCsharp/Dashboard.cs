@@ -106,7 +106,7 @@ sealed class Dashboard : Form
         Header(root, "AI 스마트 도우미  ·  현재 규칙 기반 명령 처리", 16, Color.White);
         var chatRow = new FlowLayoutPanel { Width = 1080, Height = 54 };
         input.Width = 855; input.Height = 41; input.Font = new Font("Malgun Gothic", 12);
-        input.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; Execute(); } };
+        input.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; try { Execute(); } catch (Exception ex) { Report("실행 오류: " + ex.Message); } } };
         chatRow.Controls.Add(input); Btn(chatRow, "명령 실행", Execute);
         root.Controls.Add(chatRow);
         result.Text = "명령 예시: '느린 원인 알려줘' · '임시파일 검사' · '원격접속 검사' · '시작 프로그램 열어줘'";
@@ -266,7 +266,7 @@ sealed class Dashboard : Form
         else if (text.Contains("제거") || text.Contains("삭제")) new CareUninstallForm().Show(this);
         else if (text.Contains("설치")) Launch("ms-settings:appsfeatures");
         else if (text.Contains("종료")) StopSelected();
-        else if (text.Contains("느려") || text.Contains("메모리") || text.Contains("속도") || text.Contains("cpu") || text.Contains("진단")) { RefreshAll(); Report("현재 CPU·RAM·디스크와 메모리 상위 프로그램을 갱신했습니다. 이는 분석형 AI 모델의 판단이 아닌 기본 진단입니다."); }
+        else if (text.Contains("느려") || text.Contains("느린") || text.Contains("메모리") || text.Contains("속도") || text.Contains("cpu") || text.Contains("진단")) { RefreshAll(); Report("현재 CPU·RAM·디스크와 메모리 상위 프로그램을 갱신했습니다. 이는 분석형 AI 모델의 판단이 아닌 기본 진단입니다."); }
         else Report("지원하지 않는 명령입니다. AI 모델 연결 전에는 정해진 안전 명령만 실행합니다.");
         input.Clear();
     }

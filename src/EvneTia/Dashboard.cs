@@ -61,10 +61,9 @@ sealed class Dashboard : Form
         AddSideButton("⚙  설정", () => new CareSettingsForm(prefs).ShowDialog(this));
 
         var scrollHost = new Panel { Dock = DockStyle.Fill, AutoScroll = true };
-        var outer = scrollHost;
-        Controls.Add(outer); outer.BringToFront();
+        Controls.Add(scrollHost); scrollHost.BringToFront();
         var root = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 1, Padding = new Padding(25), BackColor = bg };
-        outer.Controls.Add(root);
+        scrollHost.Controls.Add(root);
         Header(root, "✦  EVNETIA  ·  AI가 지켜주는 내 PC", 23, accent);
         var hero = new Panel { Width = 1080, Height = 139, BackColor = Color.FromArgb(12, 64, 118), Margin = new Padding(0, 8, 0, 16) };
         var title = new Label { Text = "더 빠르고 안전한 PC 라이프", ForeColor = Color.White, Font = new Font("Malgun Gothic", 21, FontStyle.Bold), Location = new Point(22, 16), AutoSize = true };
